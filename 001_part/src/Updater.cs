@@ -16,7 +16,16 @@ using System.Windows.Forms;
 //   state: idle | checking | found | downloading | verified | failed | none
 static class Updater
 {
-    public const string Site = "https://updates.example";
+    public static string Site
+    {
+        get
+        {
+            // A non-empty SAKINA_UPDATE_SITE points every update and media download at another
+            // address, such as a server on this machine.
+            var site = Environment.GetEnvironmentVariable("SAKINA_UPDATE_SITE");
+            return string.IsNullOrEmpty(site) ? "https://updates.example" : site;
+        }
+    }
 
     public static string State = "idle";
     public static string NewVersion = "";
