@@ -10,8 +10,7 @@ internal static class Launcher {
         // launching a new instance.
         try {
             // If control center is already running, tell it to open instead of spawning a helper app.
-            EventWaitHandle signal = EventWaitHandle.OpenExisting("Sakina.OpenControl.Event");
-            signal.Set();
+            EventWaitHandle.OpenExisting("Sakina.OpenControl.Event").Set();
             // Returning here keeps a second copy from starting while one is running.
             return;
         } catch { }

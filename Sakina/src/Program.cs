@@ -21,8 +21,7 @@ static class Program {
                     try {
                         // Throws if no running copy has created the event yet; the empty catch
                         // then lets this launch exit silently instead of crashing.
-                        var ev = EventWaitHandle.OpenExisting(OpenControlEvent);
-                        ev.Set();
+                        EventWaitHandle.OpenExisting(OpenControlEvent).Set();
                     } catch { }
                 }
                 return;

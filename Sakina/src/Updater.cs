@@ -61,9 +61,8 @@ static class Updater
         // Sets the process-wide protocol list, so it affects every later request in the app.
         ServicePointManager.SecurityProtocol =
             SecurityProtocolType.Tls13 | SecurityProtocolType.Tls12;
-        var w = new WebClient { Headers = { { "User-Agent", "Sakina/" + Ver.V } },
-                                Encoding = Encoding.UTF8 };
-        return w;
+        return new WebClient { Headers = { { "User-Agent", "Sakina/" + Ver.V } },
+                               Encoding = Encoding.UTF8 };
     }
 
     // 1.0.3 > 1.0.2; versions that do not parse compare as plain strings.
@@ -84,7 +83,7 @@ static class Updater
         // Only Notes goes through the serializer to escape quotes and newlines; the other values
         // are inserted as they stand.
         return "{\"cmd\":\"update\",\"state\":\"" + State + "\",\"cur\":\"" + Current +
-               "\",\"version\":\"" + NewVersion + "\",\"notes\":" + json.Serialize((object)Notes) +
+               "\",\"version\":\"" + NewVersion + "\",\"notes\":" + json.Serialize(Notes) +
                ",\"auto\":" + (Auto ? "true" : "false") +
                ",\"installed\":" + (Installed ? "true" : "false") + "}";
     }
@@ -123,7 +122,7 @@ static class Updater
             using (var w = Client())
                 body = await w.DownloadStringTaskAsync(
                     Site + "/u/channel.json?t=" + DateTime.UtcNow.Ticks +
-                    "&id=" + Updater.InstallId() + "&v=" + Current);
+                    "&id=" + InstallId() + "&v=" + Current);
 
             var env = json.Deserialize<Dictionary<string, object>>(body);
             byte[] payload = Convert.FromBase64String((string)env["payload"]);
