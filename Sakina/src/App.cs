@@ -27,7 +27,7 @@ class App
         ui.CreateControl();
         var ev = new EventWaitHandle(false, EventResetMode.AutoReset, Program.OpenControlEvent);
         open = ThreadPool.RegisterWaitForSingleObject(ev,
-            (s, t) => ui.BeginInvoke((Action)OpenControl), null, -1, false);
+            (s, t) => ui.BeginInvoke((Action)OpenControl), null, Timeout.Infinite, false);
         Updater.Auto = !File.Exists(AutoOff);
         if (control) OpenControl();
         Start();
