@@ -77,7 +77,7 @@ static class Updater
     }
 
     // The UI listens for this message; state never replays, so send on every
-    // change and a reloaded SPA reads the last one from here.
+    // change and a control center that opens later reads the last one from here.
     public static string StatusJson()
     {
         // Only Notes goes through the serializer to escape quotes and newlines; the other values
